@@ -1,0 +1,6 @@
+namespace PCAsstClient
+{
+	public partial class App : System.Windows.Application
+	{
+	}
+}
