@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Management;
 using System.Data.SqlClient;
 using OpenHardwareMonitor.Hardware;
@@ -7,6 +10,70 @@ namespace DataClass
 {
     class DataClass
     {   
+    }
+
+    class LogInfo
+    {
+        public string File { get; set; }
+
+        public string Timestamp { get; set; }
+
+        public string Module { get; set; }
+
+        public string Category { get; set; }
+
+        public string Function { get; set; }
+
+        public string Identify { get; set; }
+
+        public string Option { get; set; }
+
+        public string Message { get; set; }
+    }
+
+    class LogFile
+    {
+        public string File { get; set; }
+
+        public StreamWriter StreamWriter { get; set; }
+
+        public void Clear()
+        {
+            StreamWriter?.Close();
+            StreamWriter = null;
+        }
+    }
+
+    /// <summary>
+    /// The helpers' progress events carry Message; the client's form events carry Option and
+    /// Values.
+    /// </summary>
+    class EventInfo : EventArgs
+    {
+        public string Message { get; set; }
+
+        public string Option { get; set; }
+
+        public object[] Values { get; set; }
+
+        public EventInfo(string Message)
+        {
+            this.Message = Message;
+        }
+
+        public EventInfo(string Option, params object[] Values)
+        {
+            this.Option = Option;
+            this.Values = Values;
+        }
+    }
+
+    enum DeviceEnum
+    {
+        CPU = 2,
+        RAM = 3,
+        DISK = 4,
+        VGA = 5
     }
 
     /// <summary>
@@ -206,6 +273,44 @@ namespace DataClass
         public LogicalDiskInfo Dependent { get; set; }
     }
 
+    class DiskPartitionInfo
+    {
+        public uint Index { get; set; }
+
+        public string DeviceID { get; set; }
+
+        public bool PrimaryPartition { get; set; }
+
+        public ulong Size { get; set; }
+    }
+
+    class DiskDriveInfo
+    {
+    }
+
+    class MSFT_DiskInfo
+    {
+    }
+
+    class SystemProductInfo
+    {
+        public string Caption { get; set; }
+
+        public string Description { get; set; }
+
+        public string IdentifyingNumber { get; set; }
+
+        public string Name { get; set; }
+
+        public string SKUNumber { get; set; }
+
+        public string Vendor { get; set; }
+
+        public string Version { get; set; }
+
+        public string UUID { get; set; }
+    }
+
     class LogicalDiskInfo
     {
         public uint myIndex { get; set; }        
@@ -263,6 +368,60 @@ namespace DataClass
         internal void InternalSetThreshold(int threshold)
         {
             _threshold = threshold;
+        }
+    }
+
+    /// <summary>
+    /// Bit 0 of a SMART attribute's flags: set for a pre-failure attribute, clear for an advisory one.
+    /// </summary>
+    public enum SmartStatus
+    {
+        Advisory = 0,
+        PreFailure = 1
+    }
+
+    /// <summary>
+    /// One Win32_DiskDrive drive and the SMART attributes read for it. It keeps plain values, so it
+    /// serializes for the smart upload.
+    /// </summary>
+    class HDDInfo
+    {
+        public string DeviceID { get; set; }
+
+        public string Model { get; set; }
+
+        public string SerialNumber { get; set; }
+
+        /// <summary>
+        /// "Bad" when WMI's Status of the drive is anything but "OK".
+        /// </summary>
+        public string Status { get; set; }
+
+        public List<SmartInfo> SmartInfos { get; set; }
+
+        public int Count { get { return SmartInfos.Count; } }
+
+        public HDDInfo(ManagementObject drive)
+        {
+            DeviceID = drive.GetPropertyValue("DeviceID")?.ToString();
+            Model = drive.GetPropertyValue("Model")?.ToString();
+            SerialNumber = drive.GetPropertyValue("SerialNumber")?.ToString()?.Trim();
+            Status = drive.GetPropertyValue("Status")?.ToString() == "OK" ? "OK" : "Bad";
+            SmartInfos = new List<SmartInfo>();
+        }
+
+        public void AddSmartInfo(SmartInfo smart)
+        {
+            SmartInfos.Add(smart);
+        }
+
+        /// <summary>
+        /// The raw value of attribute id, 0 when the drive has no such attribute.
+        /// </summary>
+        public int GetSmartRawData(int id)
+        {
+            SmartInfo smart = SmartInfos.FirstOrDefault(x => x.ID == id);
+            return smart == null ? 0 : smart.RawData;
         }
     }
 

@@ -48,10 +48,4 @@ namespace DataClass
             space = new List<TextInfo>();
         }
     }
-
-    public class TextInfo
-    {
-        public string text { get; set; }
-        public string color { get; set; }
-    }
 }

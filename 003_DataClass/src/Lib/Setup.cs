@@ -291,6 +291,18 @@ namespace Lib
             }
         }
 
+        /// <summary>
+        /// Install names the service that ManagerSvc is updating, and is empty otherwise.
+        /// </summary>
+        public class Svc
+        {
+            public static string Install
+            {
+                get => Lib.GetString("Svc", "Install", "");
+                set => Lib.SetString("Svc", "Install", value);
+            }
+        }
+
         public class Email
         {
             public static int Hour

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Management;
-using PCAsstSvc.DataClass;
+using DataClass;
 
 namespace PCAsstSvc
 {

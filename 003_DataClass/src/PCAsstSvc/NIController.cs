@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.NetworkInformation;
-using PCAsstSvc.DataClass;
+using DataClass;
 
 namespace PCAsstSvc
 {
