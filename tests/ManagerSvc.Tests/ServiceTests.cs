@@ -30,7 +30,8 @@ namespace ManagerSvc.Tests
         public ManagerFixture()
         {
             Environment.CurrentDirectory = StandIns.Base;
-            foreach (string dir in new[] { "HelperSvc", "CPAIPCAsstSvc", @"log\" }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            foreach (string dir in new[] { "HelperSvc", "CPAIPCAsstSvc" }) if (Directory.Exists(dir)) Directory.Delete(dir, true);
+            foreach (string log in new[] { "Log", "Socket", "Error" }) File.Delete(LogFile(log));
             File.Delete("Setup.ini");
             File.Delete(Path.Combine(StandIns.Base, "..", "outside.txt"));
 
@@ -49,20 +50,23 @@ namespace ManagerSvc.Tests
             string dir_info = JsonConvert.SerializeObject(new { dir_name = "evil", dir_path = "/", files = new[] { new { file_name = "outside.txt", file_size = 7, file_path = "/../outside.txt" } } });
             Evil = new Listener(11359, request => Encoding.UTF8.GetBytes(request.Contains("filelist") ? JsonConvert.SerializeObject(new { action = "filelist", result = dir_info }) : "outside"));
             server = StandIns.StartServer(Data);
-            Invoke("OnStart", new object[] { new string[0] });
+            StandIns.Call(service, "OnStart", new object[] { new string[0] });
         }
 
-        private void Invoke(string name, object[] args) =>
-            typeof(ServiceBase).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
+        /// <summary>
+        /// Service1 writes base directory + "log\" + file + date; with no trailing separator on the
+        /// base directory that is a file beside it.
+        /// </summary>
+        private static string LogFile(string file) => StandIns.Base + @"log\" + file + DateTime.Now.ToString("yyyyMMdd") + ".txt";
 
-        public static string Log(string file) => StandIns.ReadShared(StandIns.Base + @"log\" + file + DateTime.Now.ToString("yyyyMMdd") + ".txt");
+        public static string Log(string file) => StandIns.ReadShared(LogFile(file));
 
         public static string State(string svc) =>
             File.ReadAllLines("services.txt").Select(line => line.Split('\t')).Where(parts => parts[0] == svc).Select(parts => parts[1]).FirstOrDefault();
 
         public void Dispose()
         {
-            Invoke("OnStop", null);
+            StandIns.Call(service, "OnStop");
             server.Kill();
             Evil.Dispose();
         }
