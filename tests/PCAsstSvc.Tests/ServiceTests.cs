@@ -57,11 +57,8 @@ namespace PCAsstSvc.Tests
             File.WriteAllText(Path.Combine(Data, "alarm.json"), alarms.ToString());
 
             server = StandIns.StartServer(Data);
-            Invoke("OnStart", new object[] { new string[0] });
+            StandIns.Call(Service, "OnStart", new object[] { new string[0] });
         }
-
-        private void Invoke(string name, object[] args) =>
-            typeof(ServiceBase).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Service, args);
 
         public T Field<T>(string name) => (T)typeof(Service1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Service);
 
@@ -79,7 +76,7 @@ namespace PCAsstSvc.Tests
 
         public void Stop()
         {
-            if (!stopped) Invoke("OnStop", null);
+            if (!stopped) StandIns.Call(Service, "OnStop");
             stopped = true;
         }
 

@@ -5,6 +5,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
+using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -41,6 +43,12 @@ namespace Tests
             }
             return target;
         }
+
+        /// <summary>
+        /// Calls the service's OnStart or OnStop as its host does.
+        /// </summary>
+        public static void Call(ServiceBase service, string name, params object[] args) =>
+            typeof(ServiceBase).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
 
         public static Process StartServer(string data)
         {
