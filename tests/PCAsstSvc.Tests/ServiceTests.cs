@@ -163,6 +163,7 @@ namespace PCAsstSvc.Tests
 
             StandIns.WaitFor(() => fixture.Received("monitor").Length > 0, 30);
             Assert.All(fixture.Received("monitor"), line => Assert.Equal(reg.pc_id, (string)JObject.Parse(line[2])["pc_id"]));
+            StandIns.WaitFor(() => fixture.Received("error").Any(line => (string)JObject.Parse(line[2])["pc_id"] == reg.pc_id), 30);
         }
 
         [Fact]

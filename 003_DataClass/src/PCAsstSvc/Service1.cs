@@ -195,6 +195,10 @@ namespace PCAsstSvc
                 thread5.Start();
                 Thread.Sleep(100);
 
+                Thread thread7 = new Thread(new ThreadStart(Thread_Timer2));
+                thread7.Start();
+                Thread.Sleep(100);
+
                 view.os = pc.oper_system.Caption;
                 view.version = version;
                 view.number = reg.company_number + reg.pc_number;
@@ -488,6 +492,12 @@ namespace PCAsstSvc
                 try
                 {
                     if (reg.pc_id == null) { continue; }
+                    MonitorStats[] monitor_error_list = monitor_error.ToArray(); monitor_error.Clear();
+                    foreach (MonitorStats monitor_stats in monitor_error_list)
+                    {
+                        monitor_stats.pc_id = reg.pc_id;
+                        server_upload_monitorerror(monitor_stats);
+                    }
                     if (monitor_statss.Count == 0) { continue; }
                     MonitorStats[] monitor_stats_list = monitor_statss.ToArray(); monitor_statss.Clear();
                     foreach (MonitorStats monitor_stats in monitor_stats_list)
