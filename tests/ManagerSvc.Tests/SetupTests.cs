@@ -21,6 +21,7 @@ namespace ManagerSvc.Tests
         {
             Assert.Equal(11250, Setup.General.Port1);
             Assert.Null(Setup.General.RemotePath);
+            Assert.Equal("", Setup.General.SQLServerPassword);
 
             File.WriteAllText(ini, "[MB]\nTime=5\nUsageRate=oops\n[CPU]\nUsageRate = 70.5\n[General]\nPort1=12x\n");
             Assert.Equal(5, Setup.MB.Time);

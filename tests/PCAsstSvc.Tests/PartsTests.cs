@@ -86,6 +86,17 @@ namespace PCAsstSvc.Tests
     public class DiskTests
     {
         [Fact]
+        public void MonitorStatsKeepTheLowestAndHighestReading()
+        {
+            MonitorStats stats = new MonitorStats();
+            stats.initial();
+            stats.val(40);
+            stats.val(55);
+            stats.val(45);
+            Assert.Equal(new[] { 40f, 55f, 3 }, new[] { stats.low, stats.high, stats.count });
+        }
+
+        [Fact]
         public void NVMeQueryFailureGivesNullAndIsReported()
         {
             NVMe nvme = new NVMe();
@@ -97,10 +108,13 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void HDDInfoStatusAndSmartRawValues()
+        public void HDDInfoStatusAndSmartRawValuesAndFixedDrives()
         {
+            // the SMART row belongs to the second drive; C: reports no Access value
             JObject machine = JObject.Parse(File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "wmi.json")));
             machine["classes"]["Win32_DiskDrive"][1]["Status"] = "Pred Fail";
+            machine["classes"]["MSStorageDriver_FailurePredictData"][0]["InstanceName"] = machine["classes"]["Win32_DiskDrive"][1]["PNPDeviceID"] + "_0";
+            machine["classes"]["Win32_LogicalDisk"][0]["Access"] = null;
             string file = Path.GetTempFileName();
             File.WriteAllText(file, machine.ToString());
             Environment.SetEnvironmentVariable("WMI_DATA_FILE", file);
@@ -109,10 +123,12 @@ namespace PCAsstSvc.Tests
                 List<HDDInfo> hdds = new Management().ATAPISmart();
 
                 Assert.Equal(new[] { "OK", "Bad" }, hdds.Select(hdd => hdd.Status));
-                Assert.Equal(new[] { 7, 0 }, hdds.Select(hdd => hdd.Count));
-                Assert.Equal(5123, hdds[0].GetSmartRawData(9));
-                Assert.Equal(0, hdds[0].GetSmartRawData(3));
-                Assert.Equal(0, hdds[1].GetSmartRawData(9));
+                Assert.Equal(new[] { 0, 7 }, hdds.Select(hdd => hdd.Count));
+                Assert.Equal(5123, hdds[1].GetSmartRawData(9));
+                Assert.Equal(0, hdds[1].GetSmartRawData(3));
+                Assert.Equal(0, hdds[0].GetSmartRawData(9));
+
+                Assert.Equal(new[] { "C:", "D:" }, new Management().LogicalDisk().Select(disk => disk.DeviceID));
             }
             finally
             {

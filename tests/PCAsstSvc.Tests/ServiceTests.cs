@@ -17,11 +17,12 @@ using Xunit;
 namespace PCAsstSvc.Tests
 {
     /// <summary>
-    /// PCAsstSvc's Service1 started as its host starts it, with the WMI stand-in's machine, the
+    /// PCAsstSvc's Service1 started as its host starts it, with the WMI stand-in's machine and a
+    /// nearly full F: on the partition before C: (in Machine, read again at each query), the
     /// server stand-in, and the test's listeners where the client (11362) and ManagerSvc (11351)
     /// sit. Before the start, the System event log gets three entries after the stored last date,
-    /// and the monitoring server is set to ask this PC for a delete and an update and to serve CPU
-    /// alarms of 0.
+    /// and the monitoring server is set to ask this PC for a delete and an update, to serve CPU
+    /// alarms of 0 and a disk alarm time of 0, and to list more equipment than one read holds.
     /// </summary>
     public class PCAsstFixture : IDisposable
     {
@@ -29,6 +30,8 @@ namespace PCAsstSvc.Tests
         public readonly Listener View = new Listener(11362);
         public readonly Listener Manager = new Listener(11351);
         public readonly DateTime Start = DateTime.Now;
+        public readonly TimeSpan StartTook;
+        public readonly string Machine = Path.GetTempFileName();
         public readonly string Guid;
         public readonly Service1 Service = new Service1();
         private readonly Process server;
@@ -54,10 +57,23 @@ namespace PCAsstSvc.Tests
             JArray alarms = JArray.Parse(File.ReadAllText(Path.Combine(Data, "alarm.json")));
             foreach (JProperty value in alarms.Children<JObject>().First(alarm => (int)alarm["device_id"] == 2).Properties().Where(p => p.Name != "device_id"))
                 value.Value = 0;
+            alarms.Children<JObject>().First(alarm => (int)alarm["device_id"] == 4)["alarm_time"] = 0;
             File.WriteAllText(Path.Combine(Data, "alarm.json"), alarms.ToString());
+            File.WriteAllText(Path.Combine(Data, "eqpt.json"), new JArray(Enumerable.Range(1, 5000).Select(id => new JObject { ["eqpt_id"] = id, ["eqpt_name"] = "Desktop " + new string('x', 100) })).ToString());
+
+            JObject machine = JObject.Parse(File.ReadAllText(Path.Combine(StandIns.Base, "wmi.json")));
+            JToken full = machine["classes"]["Win32_LogicalDisk"][0].DeepClone();
+            full["DeviceID"] = "F:";
+            full["FreeSpace"][1] = 1 << 29;
+            ((JArray)machine["classes"]["Win32_LogicalDisk"]).Add(full);
+            ((JArray)machine["associations"]).Add(JObject.Parse("{ 'assoc': 'Win32_LogicalDiskToPartition', 'antecedent': ['Win32_DiskPartition', 'Disk #0, Partition #0'], 'dependent': ['Win32_LogicalDisk', 'F:'] }"));
+            File.WriteAllText(Machine, machine.ToString());
+            Environment.SetEnvironmentVariable("WMI_DATA_FILE", Machine);
 
             server = StandIns.StartServer(Data);
+            Stopwatch start = Stopwatch.StartNew();
             StandIns.Call(Service, "OnStart", new object[] { new string[0] });
+            StartTook = start.Elapsed;
         }
 
         public T Field<T>(string name) => (T)typeof(Service1).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Service);
@@ -86,6 +102,8 @@ namespace PCAsstSvc.Tests
             server.Kill();
             View.Dispose();
             Manager.Dispose();
+            Environment.SetEnvironmentVariable("WMI_DATA_FILE", null);
+            File.Delete(Machine);
         }
     }
 
@@ -104,6 +122,8 @@ namespace PCAsstSvc.Tests
         [Fact]
         public void P1_StartUploadsTheInventoryAndTakesTheServedAlarms()
         {
+            // the host's start call returns at once; the start's server calls run beside it
+            Assert.InRange(fixture.StartTook.TotalSeconds, 0, 1);
             Assert.Equal("3136", JObject.Parse(fixture.WaitReceived("baseboard"))["Product"]);
             Assert.Equal(new[] { "S3Z9NB0K123456A", "WD-WCC6Y1234567" }, JArray.Parse(fixture.WaitReceived("physicaldisk")).Select(disk => (string)disk["SerialNumber"]));
             Assert.Equal(2, JArray.Parse(fixture.WaitReceived("smart")).Count);
@@ -125,6 +145,16 @@ namespace PCAsstSvc.Tests
             JArray events = JArray.Parse(fixture.WaitReceived("eventlog"));
             Assert.Equal(new[] { 1, 3 }, events.Select(e => (int)e["action_id"]).OrderBy(id => id));
             StandIns.WaitFor(() => new Registry().GetLastDate() >= fixture.Start.Ticks, 10);
+
+            // entries the server did not get are read again next time: the last date stays
+            Registry registry = new Registry();
+            registry.SetLastDate(fixture.Start.AddMinutes(-1));
+            Service1 unsent = new Service1();
+            StandIns.SetOwn(unsent, "registry", registry);
+            StandIns.SetOwn(unsent, "eventlog", new Eventlog());
+            StandIns.SetOwn(unsent, "server_url", "http://unknown.invalid");
+            StandIns.CallOwn(unsent, "Thread_EventLog");
+            Assert.Equal(fixture.Start.AddMinutes(-1).Ticks, registry.GetLastDate());
         }
 
         [Fact]
@@ -151,6 +181,20 @@ namespace PCAsstSvc.Tests
             Assert.StartsWith("過高(", view.cpu_load.text);
             Assert.NotNull(view.ram_load);
             Assert.NotEmpty(fixture.Field<List<MonitorStats>>("monitor_statss"));
+
+            // F: is low from the first pass on and C:, read after it, does not reset its count
+            Assert.Contains(fixture.Field<List<MonitorStats>>("monitor_statss").ToArray(), stats => stats.device_id == 4 && stats.monitor_type == 1);
+
+            // the first disk now fails its health check; the second has SMART data and is healthy
+            JObject machine = JObject.Parse(File.ReadAllText(fixture.Machine));
+            JToken classes = machine["classes"];
+            classes["Win32_DiskDrive"][0]["Status"] = "Pred Fail";
+            JToken smart = classes["MSStorageDriver_FailurePredictData"][0].DeepClone();
+            smart["InstanceName"] = classes["Win32_DiskDrive"][1]["PNPDeviceID"] + "_0";
+            ((JArray)classes["MSStorageDriver_FailurePredictData"]).Add(smart);
+            File.WriteAllText(fixture.Machine, machine.ToString());
+            StandIns.WaitFor(() => JsonConvert.DeserializeObject<ViewInfo>(JsonConvert.DeserializeObject<TransferInfo>(fixture.View.Received.Last()).result)
+                .hdds.Select(hdd => hdd.health?.text).SequenceEqual(new[] { "發生異常", "正常" }), 30);
         }
 
         [Fact]
@@ -196,6 +240,9 @@ namespace PCAsstSvc.Tests
             Assert.Null(reg.pc_id);
             Assert.Null(ServerReg("reginfo", mine).pc_id);
             Assert.Null(new Registry().GetEndUser());
+
+            // a second instance finds the port taken: it logs that and returns
+            StandIns.CallOwn(new Service1(), "LocalSocket");
         }
 
         [Fact]

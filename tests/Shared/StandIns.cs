@@ -50,6 +50,15 @@ namespace Tests
         public static void Call(ServiceBase service, string name, params object[] args) =>
             typeof(ServiceBase).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
 
+        /// <summary>
+        /// A service's own member, as its threads use it.
+        /// </summary>
+        public static object CallOwn(object service, string name) =>
+            service.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+
+        public static void SetOwn(object service, string name, object value) =>
+            service.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(service, value);
+
         public static Process StartServer(string data)
         {
             Process server = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(Base, "Server.exe")}\" \"{data}\"")

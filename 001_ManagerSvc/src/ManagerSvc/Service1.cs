@@ -60,7 +60,7 @@ namespace ManagerSvc
             try
             {
                 Info.Timestamp = DateTime.Now.ToString("HH:mm:ss.ffffff");
-                g_List1.Add(Info);
+                lock (g_List1) g_List1.Add(Info);
             }
             catch { }
         }
@@ -114,8 +114,12 @@ namespace ManagerSvc
                     #endregion
 
                     #region Dequeue
-                    DataClass.LogInfo Info = g_List1[0];
-                    g_List1.RemoveAt(0);
+                    DataClass.LogInfo Info;
+                    lock (g_List1)
+                    {
+                        Info = g_List1[0];
+                        g_List1.RemoveAt(0);
+                    }
                     #endregion
 
                     #region Data wash
@@ -195,7 +199,7 @@ namespace ManagerSvc
                 }
                 catch 
                 {
-                    if (g_List1.Count > (1024 / 8)) g_List1.Clear();
+                    if (g_List1.Count > (1024 / 8)) lock (g_List1) g_List1.Clear();
                 }
             }
         }
@@ -285,9 +289,11 @@ namespace ManagerSvc
                     Message = _action ?? ""
                 });
 
+                // the server closes the connection after its reply, which may come in several parts
                 action = new byte[socket.ReceiveBufferSize];
-                int count = socket.Receive(action, SocketFlags.None);
-                result = encoding.GetString(action, 0, count);
+                MemoryStream reply = new MemoryStream();
+                for (int count; (count = socket.Receive(action, SocketFlags.None)) > 0;) reply.Write(action, 0, count);
+                result = encoding.GetString(reply.ToArray());
                 Trace(new DataClass.LogInfo
                 {
                     File = "Socket",
@@ -335,7 +341,7 @@ namespace ManagerSvc
                 while (received < action.Length)
                 {
                     int count = socket.Receive(action, received, action.Length - received, SocketFlags.None);
-                    if (count == 0) break;
+                    if (count == 0) return null;
                     received += count;
                 }
 
@@ -366,10 +372,25 @@ namespace ManagerSvc
         private Socket host_socket = null;
         private void LocalSocket()
         {
-            EndPoint point = new IPEndPoint(IPAddress.Any, host_port);
+            EndPoint point = new IPEndPoint(IPAddress.Loopback, host_port);
             host_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            host_socket.Bind(point);
-            host_socket.Listen(10);
+            try
+            {
+                host_socket.Bind(point);
+                host_socket.Listen(10);
+            }
+            catch (Exception e)
+            {
+                Trace(new DataClass.LogInfo
+                {
+                    File = "Error",
+                    Module = "Local",
+                    Category = "Socket",
+                    Function = "LocalSocket",
+                    Message = e.Message ?? ""
+                });
+                return;
+            }
 
             while (!IsClose)
             {
@@ -466,7 +487,7 @@ namespace ManagerSvc
             try
             {
                 Uri uri = new Uri(url);
-                string ip = Dns.GetHostAddresses(uri.Host)[0].ToString();
+                string ip = Dns.GetHostAddresses(uri.Host).First(a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
                 return ip;
             }
             catch (Exception e)
@@ -506,6 +527,7 @@ namespace ManagerSvc
                     Function = "server_get_svc_list",
                     Message = e.Message ?? ""
                 });
+                return false;
             }
             finally { Thread.Sleep(100); }
 
@@ -553,6 +575,7 @@ namespace ManagerSvc
                     Function = "server_get_svc_info",
                     Message = e.Message ?? ""
                 });
+                return false;
             }
             finally { Thread.Sleep(100); }
             #endregion
@@ -621,7 +644,7 @@ namespace ManagerSvc
 
                 if (bytes == null) return false;
 
-                create_file(_file, bytes);
+                if (!create_file(_file, bytes)) return false;
 
                 Trace(new DataClass.LogInfo
                 {
@@ -641,6 +664,7 @@ namespace ManagerSvc
                     Function = "server_get_file",
                     Message = e.Message ?? ""
                 });
+                return false;
             }
             finally { Thread.Sleep(100); }
             #endregion
@@ -740,7 +764,7 @@ namespace ManagerSvc
             finally { Thread.Sleep(100); }
         }
 
-        private void create_file(DataClass.FileInfo _file, byte[] bytes)
+        private bool create_file(DataClass.FileInfo _file, byte[] bytes)
         {
             try
             {
@@ -748,6 +772,7 @@ namespace ManagerSvc
                 {
                     stream.Write(bytes, 0, bytes.Length);
                 }
+                return true;
             }
             catch(Exception e)
             {
@@ -759,6 +784,7 @@ namespace ManagerSvc
                     Function = "create_file",
                     Message = e.Message ?? ""
                 });
+                return false;
             }
             finally { Thread.Sleep(100); }
         }
@@ -798,6 +824,10 @@ namespace ManagerSvc
                     }
                     return true;
                 }
+
+                // not installed: nothing to stop, nothing to start
+                info = "Not installed";
+                return !_Switch;
             }
             catch (Exception e)
             {
@@ -834,7 +864,7 @@ namespace ManagerSvc
                 serviceInstaller.ServiceName = _svc.svc_name;
                 serviceInstaller.Uninstall(null);
 
-                DirectoryInfo directory = new DirectoryInfo(_svc.svc_name.Replace("RENVEVIA", ""));
+                DirectoryInfo directory = new DirectoryInfo(Path.Combine(base_directory, _svc.svc_name.Replace("RENVEVIA", "")));
                 directory.Delete(true);
             }
             catch (Exception e)

@@ -81,7 +81,7 @@ namespace DataClass
 
         public void add() { count += 1;  }
         /// <summary>
-        /// Both bounds start at 0 from initial, so readings 40 then 55 leave high 55 and low 0.
+        /// The first reading after initial sets low, so readings 40 then 55 leave high 55 and low 40.
         /// count goes up for every reading.
         /// </summary>
         public void val(float _val)
@@ -91,7 +91,7 @@ namespace DataClass
                 high = _val;
             }
 
-            if (_val < low)
+            if (count == 0 || _val < low)
             {
                 low = _val;
             }

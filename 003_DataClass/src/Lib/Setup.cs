@@ -62,7 +62,7 @@ namespace Lib
 
             public static string SQLServerPassword
             {
-                get => Lib.GetString("General", "SQLServerPassword", "sa");
+                get => Lib.GetString("General", "SQLServerPassword", "");
             }
 
             public static int Interval

@@ -443,9 +443,8 @@ namespace PCAsstSvc
                         if (info.DriveType != 3)
                             continue;
 
-                        // ToString on a null Access value throws. The catch below then discards
-                        // the whole list, not just this drive.
-                        var access = drive.GetPropertyValue("Access").ToString();
+                        // Access may be null; it then does not parse.
+                        var access = drive.GetPropertyValue("Access")?.ToString();
 
                         // The parsed value is not used further here.
                         int.TryParse(access, out int accessNum);
@@ -480,7 +479,9 @@ namespace PCAsstSvc
 
             // Uses the default scope. The same searcher is reused below with its scope and query
             // replaced.
-            ManagementObjectSearcher managementObjectSearcher1 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            using ManagementObjectSearcher managementObjectSearcher1 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            // PNPDeviceID of each drive in hdds, which a SMART row's InstanceName starts with.
+            List<string> pnp_ids = new List<string>();
             try
             {
                 // A failure here only goes to the console. The method still goes on to the SMART
@@ -489,6 +490,7 @@ namespace PCAsstSvc
                 {
                     HDDInfo hdd = new HDDInfo(managementObject);
                     hdds.Add(hdd);
+                    pnp_ids.Add(managementObject.GetPropertyValue("PNPDeviceID")?.ToString());
                 }
             }
             catch (Exception ex)
@@ -499,19 +501,20 @@ namespace PCAsstSvc
             try
             {
                 ManagementObjectSearcher managementObjectSearcher2 = managementObjectSearcher1;
-                // Position in the drive list for the current SMART row. It goes up once per row,
-                // including rows that yield no attributes.
-                int index = 0;
                 managementObjectSearcher2.Scope = new ManagementScope(@"root\wmi");
                 managementObjectSearcher2.Query = new ObjectQuery("SELECT * FROM MSStorageDriver_FailurePredictData");
                 try
                 {
                     OnEvent("========== StorageDriver_ATAPISmartData Start ==========");
-                    // The inner bare catch swallows every error, including indexing past the drive
-                    // list when there are more SMART rows than drives. The outer catch therefore
-                    // only sees errors raised outside this loop.
+                    // The inner bare catch swallows every error. The outer catch therefore only sees
+                    // errors raised outside this loop.
                     foreach (ManagementObject managementBaseObject in managementObjectSearcher2.Get())
                     {
+                        // The drive of this row, found by its InstanceName ("<PNPDeviceID>_0"); a row
+                        // of no listed drive is skipped.
+                        string instance = managementBaseObject.Properties["InstanceName"].Value?.ToString() ?? "";
+                        int index = pnp_ids.FindIndex(id => id != null && instance.StartsWith(id + "_", StringComparison.OrdinalIgnoreCase));
+                        if (index < 0) continue;
                         //不能Dispose managementBaseObject
                         byte[] frag = (byte[])managementBaseObject.Properties["VendorSpecific"].Value;
                         //第3字节-第362字节（按索引 2至361），每12个字节为一block（block内的第0字节-第11字节，按索引0至11）
@@ -525,11 +528,8 @@ namespace PCAsstSvc
                                 break;
                             }
                             SmartInfo smart = new SmartInfo(block);
-                            // Throws if index is past the end of hdds. The bare catch stops all
-                            // further SMART processing and keeps what was collected so far.
                             hdds[index].AddSmartInfo(smart);
                         }
-                        index++;
                     }
                 }
                 catch { }
@@ -774,18 +774,18 @@ namespace PCAsstSvc
                     ReturnImmediately = true
                 };
 
-                var driveQuery = new ManagementObjectSearcher(scope, searchQuerry, enumerator);
+                using var driveQuery = new ManagementObjectSearcher(scope, searchQuerry, enumerator);
 
                 foreach (ManagementObject drive in driveQuery.Get())
                 {
                     // The DeviceID is spliced into the WQL text as it is. A value containing a
                     // single quote would break the query.
                     var s1 = @"Associators of {Win32_DiskDrive.DeviceID='" + drive.Properties["DeviceID"].Value.ToString() + @"'}where AssocClass=Win32_DiskDriveToDiskPartition";
-                    var partitionQuery = new ManagementObjectSearcher(s1) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
+                    using var partitionQuery = new ManagementObjectSearcher(s1) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
                     foreach (ManagementObject partition in partitionQuery.Get())
                     {
                         var s2 = @"Associators of {Win32_DiskPartition.DeviceID='" + partition.Properties["DeviceID"].Value.ToString() + @"'} where AssocClass=Win32_LogicalDiskToPartition";
-                        var logicalDriveQuery = new ManagementObjectSearcher(s2) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
+                        using var logicalDriveQuery = new ManagementObjectSearcher(s2) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
                         foreach (ManagementObject logicalDisk in logicalDriveQuery.Get())
                         {
                             var info = new LogicalDiskInfo();

@@ -58,7 +58,7 @@ namespace PCAsstSvc
                                     //以字符串方式和标准MAC地址格式表示的物理地址，用“-”连接各段地址，如“01-02-03-04-05-06”
                                     byte[] bytes = address.GetAddressBytes();
                                     // Starts as null so the first byte gets no leading dash. An
-                                    // adapter with no address bytes leaves it null.
+                                    // adapter with no address bytes leaves it null; it sorts first.
                                     string mac = null;
                                     foreach (var item in bytes)
                                     {
@@ -104,9 +104,7 @@ namespace PCAsstSvc
                             break;
                     }
                 }
-                // A null MAC throws here. The catch then drops every adapter and the method
-                // returns null.
-                nICInfos.Sort((x, y) => x.MAC.CompareTo(y.MAC));
+                nICInfos.Sort((x, y) => string.Compare(x.MAC, y.MAC));
                 return nICInfos;
             }
             catch (Exception ex)

@@ -66,7 +66,10 @@ namespace PCAsstSvc
             this.CanHandleSessionChangeEvent = true;
         }
 
-        protected override void OnStart(string[] args)
+        // the start talks to the server many times, so it runs beside the host's start call
+        protected override void OnStart(string[] args) => new Thread(new ThreadStart(Thread_Start)).Start();
+
+        private void Thread_Start()
         {
             try
             {
@@ -252,7 +255,7 @@ namespace PCAsstSvc
             {
                 Console.WriteLine(_info.Message);
                 _info.Timestamp = DateTime.Now.ToString("HH:mm:ss.ffffff");
-                _logs.Add(_info);
+                lock (_logs) _logs.Add(_info);
             }
             catch { }
         }
@@ -306,8 +309,8 @@ namespace PCAsstSvc
                         break;
                     }
 
-                    LogInfo info1 = _logs[0];
-                    _logs.RemoveAt(0);
+                    LogInfo info1;
+                    lock (_logs) { info1 = _logs[0]; _logs.RemoveAt(0); }
                     if (info1 == null) continue;
 
                     string file1 = (info1.File == null) ? "Log" : info1.File;
@@ -363,7 +366,7 @@ namespace PCAsstSvc
                 }
                 catch
                 {
-                    if (_logs.Count > 128) _logs.Clear();
+                    if (_logs.Count > 128) lock (_logs) _logs.Clear();
                 }
             }
         }
@@ -527,13 +530,15 @@ namespace PCAsstSvc
                     Trace(new LogInfo { Module = "Thread", Category = "EventLog", Message = "==================== Thread EventLog Start ====================" });
                     List<EventLogInfo> eventlog_list = eventlog.EventLog(last_date);
                     if (eventlog_list.Count == 0) return;
-                    server_socket("eventlog", eventlog_list);
+                    // the last date moves on only once the server has the entries
+                    if (server_socket("eventlog", eventlog_list) == null) return;
                 }
                 catch (Exception ex)
                 {
                     Trace(new LogInfo { Module = "Thread", Category = "EventLog", Message = "========== Exception Start ==========" });
                     Trace(new LogInfo { Module = "Thread", Category = "EventLog", Message = "==> " + ex.Message });
                     Trace(new LogInfo { Module = "Thread", Category = "EventLog", Message = "========== Exception End ==========" });
+                    return;
                 }
             }
             finally
@@ -577,9 +582,11 @@ namespace PCAsstSvc
                 _Socket.Send(data, SocketFlags.None);
                 Trace(new LogInfo { File = "Socket", Module = "Socket", Category = "Send", Message = _action ?? "" });
 
+                // the peer closes the connection after its reply, which may come in several parts
                 data = new Byte[_Socket.ReceiveBufferSize];
-                int receiveNumber = _Socket.Receive(data, SocketFlags.None);
-                result = encoding.GetString(data, 0, receiveNumber);
+                MemoryStream reply = new MemoryStream();
+                for (int receiveNumber; (receiveNumber = _Socket.Receive(data, SocketFlags.None)) > 0;) reply.Write(data, 0, receiveNumber);
+                result = encoding.GetString(reply.ToArray());
                 Trace(new LogInfo { File = "Socket", Module = "Socket", Category = "Receive", Message = result ?? "" });
             }
             catch (Exception ex)
@@ -602,8 +609,16 @@ namespace PCAsstSvc
             EndPoint _EndPoint = new IPEndPoint(IPAddress.Loopback, host_port);
 
             host_socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            host_socket.Bind(_EndPoint);
-            host_socket.Listen(10);
+            try
+            {
+                host_socket.Bind(_EndPoint);
+                host_socket.Listen(10);
+            }
+            catch (Exception ex)
+            {
+                Trace(new LogInfo { File = "Error", Module = "Local", Category = "Socket", Function = "LocalSocket", Message = ex.Message ?? "" });
+                return;
+            }
 
             while (!IsClose)
             {
@@ -735,7 +750,7 @@ namespace PCAsstSvc
             try
             {
                 Uri uri = new Uri(url);
-                string host = Dns.GetHostAddresses(uri.Host)[0].ToString();
+                string host = Array.Find(Dns.GetHostAddresses(uri.Host), a => a.AddressFamily == AddressFamily.InterNetwork).ToString();
                 return host;
             }
             catch (Exception)
@@ -1070,6 +1085,7 @@ namespace PCAsstSvc
 
                                 view.hdds[index].space.Clear();
                                 List<LogicalDiskInfo> logicaldisk_list = management.Associators(index);
+                                flag_load = false;
                                 foreach (LogicalDiskInfo logicaldisk in logicaldisk_list)
                                 {
                                     monitor.device_number(index + 1);
@@ -1078,9 +1094,10 @@ namespace PCAsstSvc
                                     float sum_gb = (float)logicaldisk.Size / (1024 * 1024 * 1024);
                                     float free_gb = (float)logicaldisk.FreeSpace / (1024 * 1024 * 1024);
                                     view.hdds[index].space.Add(new TextInfo { text = diskIdx + "槽 可用空間" + free_gb.ToString("0") + "GB (總容量" + sum_gb.ToString("0") + "GB)", color = "#000000" });
-                                    flag_load = (free_gb <= alarm.alarm_load_value);
-                                    if (flag_load) monitor.loads[index].val(free_gb); else monitor.loads[index].initial();
+                                    // one low partition is enough; a later one with room does not reset the count
+                                    if (free_gb <= alarm.alarm_load_value) { flag_load = true; monitor.loads[index].val(free_gb); }
                                 }
+                                if (!flag_load) monitor.loads[index].initial();
 
                                 flag_temp = (hmi.Temp >= alarm.alarm_temp_value);
                                 if (flag_temp) monitor.temps[index].val(hmi.Temp); else monitor.temps[index].initial();
@@ -1110,13 +1127,13 @@ namespace PCAsstSvc
                                 index++;
                             }
 
-                            bool flag_health = false;
                             List<HDDInfo> smart_list = management.ATAPISmart();
                             int smart_count = smart_list.Count;
                             monitor.device_number(smart_count);
                             for (int i = 0; i < smart_count; i++)
                             {
                                 HDDInfo smartInfo = smart_list[i];
+                                bool flag_health = false;
                                 if (smartInfo.Count == 0)
                                 {
                                     NVMe.NVME_HEALTH_INFO_LOG? nvme_health_info_log = nvme.NVmeQuery(string.Format(@"\\.\PhysicalDrive{0}", view.hdds[i].index));

@@ -29,7 +29,7 @@ namespace PCAsstSvc
                 OnEvent("==================== EventLog Start ====================");
                 List<EventLogInfo> Log_IDs = new List<EventLogInfo>();
 
-                EventLog systemLog = new EventLog();
+                using EventLog systemLog = new EventLog();
                 systemLog.Log = "System";
                 EventLogEntryCollection entries = systemLog.Entries;                
                 // Every entry in the System log is enumerated on each call, so run time grows with
