@@ -115,7 +115,7 @@ namespace ManagerSvc.Tests
                     Assert.Throws<SocketException>(() => socket.Connect(outside, 11351));
 
             // a second instance finds the port taken: it logs that and returns
-            StandIns.CallOwn(new Service1(), "LocalSocket");
+            StandIns.Call(new Service1(), "LocalSocket");
         }
 
         [Fact]
@@ -123,7 +123,7 @@ namespace ManagerSvc.Tests
         {
             Service1 service = new Service1();
             StandIns.SetOwn(service, "server_url", "http://unknown.invalid");
-            Assert.False((bool)StandIns.CallOwn(service, "server_get_svc_list"));
+            Assert.False((bool)StandIns.Call(service, "server_get_svc_list"));
         }
 
         [Fact]

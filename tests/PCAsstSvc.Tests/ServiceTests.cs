@@ -153,7 +153,7 @@ namespace PCAsstSvc.Tests
             StandIns.SetOwn(unsent, "registry", registry);
             StandIns.SetOwn(unsent, "eventlog", new Eventlog());
             StandIns.SetOwn(unsent, "server_url", "http://unknown.invalid");
-            StandIns.CallOwn(unsent, "Thread_EventLog");
+            StandIns.Call(unsent, "Thread_EventLog");
             Assert.Equal(fixture.Start.AddMinutes(-1).Ticks, registry.GetLastDate());
         }
 
@@ -242,7 +242,7 @@ namespace PCAsstSvc.Tests
             Assert.Null(new Registry().GetEndUser());
 
             // a second instance finds the port taken: it logs that and returns
-            StandIns.CallOwn(new Service1(), "LocalSocket");
+            StandIns.Call(new Service1(), "LocalSocket");
         }
 
         [Fact]

@@ -45,16 +45,11 @@ namespace Tests
         }
 
         /// <summary>
-        /// Calls the service's OnStart or OnStop as its host does.
+        /// Calls the service's OnStart or OnStop as its host does, or a member of its own as its
+        /// threads do.
         /// </summary>
-        public static void Call(ServiceBase service, string name, params object[] args) =>
-            typeof(ServiceBase).GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
-
-        /// <summary>
-        /// A service's own member, as its threads use it.
-        /// </summary>
-        public static object CallOwn(object service, string name) =>
-            service.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, null);
+        public static object Call(ServiceBase service, string name, params object[] args) =>
+            service.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(service, args);
 
         public static void SetOwn(object service, string name, object value) =>
             service.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(service, value);
