@@ -21,7 +21,7 @@ namespace ManagerSvc
         private const int host_port = 11351;
         private string base_directory;
         private bool IsClose = false;
-        private Encoding encoding = Encoding.GetEncoding(65001);
+        private Encoding encoding = Encoding.UTF8;
 
         public Service1() => InitializeComponent();
 
@@ -60,12 +60,12 @@ namespace ManagerSvc
             try
             {
                 Info.Timestamp = DateTime.Now.ToString("HH:mm:ss.ffffff");
-                lock (g_List1) g_List1.Add(Info);
+                lock (_logs) _logs.Add(Info);
             }
             catch { }
         }
 
-        private List<DataClass.LogInfo> g_List1 = new List<DataClass.LogInfo>();
+        private List<DataClass.LogInfo> _logs = new List<DataClass.LogInfo>();
         /// <summary>
         /// Log写入线程
         /// </summary>
@@ -88,7 +88,7 @@ namespace ManagerSvc
                 try
                 {
                     #region Close
-                    if (!IsClose && g_List1.Count == 0)
+                    if (!IsClose && _logs.Count == 0)
                     {
                         Thread.Sleep(500);
                         continue;
@@ -105,7 +105,7 @@ namespace ManagerSvc
 
                         file_date = DateTime.Now.ToString("yyyyMMdd");
                     }
-                    else if (IsClose && g_List1.Count == 0)
+                    else if (IsClose && _logs.Count == 0)
                     {
                         foreach (DataClass.LogFile iLog in LogFile_List) iLog.Clear();
                         LogFile_List.Clear();
@@ -115,10 +115,10 @@ namespace ManagerSvc
 
                     #region Dequeue
                     DataClass.LogInfo Info;
-                    lock (g_List1)
+                    lock (_logs)
                     {
-                        Info = g_List1[0];
-                        g_List1.RemoveAt(0);
+                        Info = _logs[0];
+                        _logs.RemoveAt(0);
                     }
                     #endregion
 
@@ -153,17 +153,17 @@ namespace ManagerSvc
                         if (!System.IO.File.Exists(file))
                         {
                             sMessage.Append("#Timestamp".PadRight(20));
-                            sMessage.Append('\x0009', 1);
+                            sMessage.Append('\t');
                             sMessage.Append("#Module".PadRight(20));
-                            sMessage.Append('\x0009', 1);
+                            sMessage.Append('\t');
                             sMessage.Append("#Category".PadRight(20));
-                            sMessage.Append('\x0009', 1);
+                            sMessage.Append('\t');
                             sMessage.Append("#Function".PadRight(20));
-                            sMessage.Append('\x0009', 1);
+                            sMessage.Append('\t');
                             sMessage.Append("#Identify".PadRight(20));
-                            sMessage.Append('\x0009', 1);
+                            sMessage.Append('\t');
                             sMessage.Append("#Option".PadRight(20));
-                            sMessage.Append('\x0009', 1);
+                            sMessage.Append('\t');
                             sMessage.Append("#Message");
                         }
                         StreamWriter streamWriter = System.IO.File.AppendText(file);
@@ -180,17 +180,17 @@ namespace ManagerSvc
 
                     #region Write
                     sMessage.Append(Timestamp.PadRight(20));
-                    sMessage.Append('\x0009', 1);
+                    sMessage.Append('\t');
                     sMessage.Append(Module.PadRight(20));
-                    sMessage.Append('\x0009', 1);
+                    sMessage.Append('\t');
                     sMessage.Append(Category.PadRight(20));
-                    sMessage.Append('\x0009', 1);
+                    sMessage.Append('\t');
                     sMessage.Append(Function.PadRight(20));
-                    sMessage.Append('\x0009', 1);
+                    sMessage.Append('\t');
                     sMessage.Append(Identify.PadRight(20));
-                    sMessage.Append('\x0009', 1);
+                    sMessage.Append('\t');
                     sMessage.Append(Option.PadRight(20));
-                    sMessage.Append('\x0009', 1);
+                    sMessage.Append('\t');
                     sMessage.Append(Message);
                     LogFile_List[LogFileCnt].StreamWriter.WriteLine(sMessage.ToString());
                     sMessage.Clear();
@@ -199,7 +199,7 @@ namespace ManagerSvc
                 }
                 catch 
                 {
-                    if (g_List1.Count > (1024 / 8)) lock (g_List1) g_List1.Clear();
+                    if (_logs.Count > (1024 / 8)) lock (_logs) _logs.Clear();
                 }
             }
         }
