@@ -26,7 +26,7 @@ namespace PCAsstSvc
         private bool IsClose = false;
 
         private Socket host_socket = null;
-        private Encoding encoding = Encoding.GetEncoding(65001);
+        private Encoding encoding = Encoding.UTF8;
 
         private SessionChangeReason session_change_reason = SessionChangeReason.SessionLogoff;
 
@@ -78,12 +78,10 @@ namespace PCAsstSvc
                 base_directory = AppDomain.CurrentDomain.BaseDirectory;
 
                 //Server
-                Thread thread1 = new Thread(new ThreadStart(Thread_Log));
-                thread1.Start();
+                new Thread(new ThreadStart(Thread_Log)).Start();
                 Thread.Sleep(100);
 
-                Thread thread2 = new Thread(new ThreadStart(LocalSocket));
-                thread2.Start();
+                new Thread(new ThreadStart(LocalSocket)).Start();
                 Thread.Sleep(100);
 
 
@@ -123,16 +121,16 @@ namespace PCAsstSvc
                 if (server_alarms != null) { foreach (AlarmInfo alarm in server_alarms) alarms[alarm.device_id] = alarm; }
                 if (alarms.Count == 0)
                 {
-                    alarms.Add(2, new AlarmInfo { alarm_time = 600, alarm_load_value = 90, alarm_load_threshold = 10, alarm_temp_value = 90, alarm_temp_threshold = 10 });
-                    alarms.Add(3, new AlarmInfo { alarm_time = 600, alarm_load_value = 1, alarm_load_threshold = 10, alarm_temp_value = 0, alarm_temp_threshold = 0 });
-                    alarms.Add(4, new AlarmInfo { alarm_time = 600, alarm_load_value = 1, alarm_load_threshold = 1, alarm_temp_value = 60, alarm_temp_threshold = 10 });
-                    alarms.Add(5, new AlarmInfo { alarm_time = 600, alarm_load_value = 90, alarm_load_threshold = 10, alarm_temp_value = 90, alarm_temp_threshold = 10 });
+                    alarms.Add((int)DeviceEnum.CPU, new AlarmInfo { alarm_time = 600, alarm_load_value = 90, alarm_load_threshold = 10, alarm_temp_value = 90, alarm_temp_threshold = 10 });
+                    alarms.Add((int)DeviceEnum.RAM, new AlarmInfo { alarm_time = 600, alarm_load_value = 1, alarm_load_threshold = 10, alarm_temp_value = 0, alarm_temp_threshold = 0 });
+                    alarms.Add((int)DeviceEnum.DISK, new AlarmInfo { alarm_time = 600, alarm_load_value = 1, alarm_load_threshold = 1, alarm_temp_value = 60, alarm_temp_threshold = 10 });
+                    alarms.Add((int)DeviceEnum.VGA, new AlarmInfo { alarm_time = 600, alarm_load_value = 90, alarm_load_threshold = 10, alarm_temp_value = 90, alarm_temp_threshold = 10 });
                 }
                 //monitor
-                monitors.Add(2, new MonitorInfo { device_id = 2 });
-                monitors.Add(3, new MonitorInfo { device_id = 3 });
-                monitors.Add(4, new MonitorInfo { device_id = 4 });
-                monitors.Add(5, new MonitorInfo { device_id = 5 });
+                monitors.Add((int)DeviceEnum.CPU, new MonitorInfo { device_id = (int)DeviceEnum.CPU });
+                monitors.Add((int)DeviceEnum.RAM, new MonitorInfo { device_id = (int)DeviceEnum.RAM });
+                monitors.Add((int)DeviceEnum.DISK, new MonitorInfo { device_id = (int)DeviceEnum.DISK });
+                monitors.Add((int)DeviceEnum.VGA, new MonitorInfo { device_id = (int)DeviceEnum.VGA });
 
                 //Host
                 List<PhysicalDiskInfo> physicaldisk_list = management.PhysicalDisk();
@@ -186,20 +184,16 @@ namespace PCAsstSvc
                 pc.rams = physicalmemory_list;
                 pc.oper_system = operatingsystem;
 
-                Thread thread3 = new Thread(new ThreadStart(Thread_EventLog));
-                thread3.Start();
+                new Thread(new ThreadStart(Thread_EventLog)).Start();
                 Thread.Sleep(100);
 
-                Thread thread4 = new Thread(new ThreadStart(Thread_Timer));
-                thread4.Start();
+                new Thread(new ThreadStart(Thread_Timer)).Start();
                 Thread.Sleep(100);
 
-                Thread thread5 = new Thread(new ThreadStart(Thread_Stats));
-                thread5.Start();
+                new Thread(new ThreadStart(Thread_Stats)).Start();
                 Thread.Sleep(100);
 
-                Thread thread7 = new Thread(new ThreadStart(Thread_Timer2));
-                thread7.Start();
+                new Thread(new ThreadStart(Thread_Timer2)).Start();
                 Thread.Sleep(100);
 
                 view.os = pc.oper_system.Caption;
@@ -218,8 +212,7 @@ namespace PCAsstSvc
                     view.hdds.Insert(0, new HDD { index = index, name = new TextInfo { text = string.Format("硬碟{0}", index + 1), color = "#000000" } });
                 }
 
-                Thread thread6 = new Thread(new ThreadStart(Thread_Monitor));
-                thread6.Start();
+                new Thread(new ThreadStart(Thread_Monitor)).Start();
                 Thread.Sleep(100);
             }
             catch (Exception ex)
@@ -290,12 +283,12 @@ namespace PCAsstSvc
                         yyyyMMdd = DateTime.Now.ToString("yyyyMMdd");
 
                         //刪除 1個月前的檔案
-                        DateTime NextMonth = DateTime.Now.AddMonths(-1);
+                        DateTime LastMonth = DateTime.Now.AddMonths(-1);
                         string[] files = Directory.GetFiles(log_dir);
                         foreach (var file in files)
                         {
                             FileInfo info = new FileInfo(file);
-                            if (info.CreationTime < NextMonth)
+                            if (info.CreationTime < LastMonth)
                             {
                                 info.Delete();
                             }
@@ -309,56 +302,56 @@ namespace PCAsstSvc
                         break;
                     }
 
-                    LogInfo info1;
-                    lock (_logs) { info1 = _logs[0]; _logs.RemoveAt(0); }
-                    if (info1 == null) continue;
+                    LogInfo log;
+                    lock (_logs) { log = _logs[0]; _logs.RemoveAt(0); }
+                    if (log == null) continue;
 
-                    string file1 = (info1.File == null) ? "Log" : info1.File;
-                    string p1 = (info1.Timestamp == null) ? DateTime.Now.ToString("HH:mm:ss.ffffff") : info1.Timestamp;
-                    string p2 = (info1.Module == null) ? "" : info1.Module;
-                    string p3 = (info1.Category == null) ? "" : info1.Category;
-                    string p4 = (info1.Option == null) ? "" : info1.Option;
-                    string p5 = (info1.Message == null) ? "" : info1.Message;
+                    string log_file = (log.File == null) ? "Log" : log.File;
+                    string timestamp = (log.Timestamp == null) ? DateTime.Now.ToString("HH:mm:ss.ffffff") : log.Timestamp;
+                    string module = (log.Module == null) ? "" : log.Module;
+                    string category = (log.Category == null) ? "" : log.Category;
+                    string option = (log.Option == null) ? "" : log.Option;
+                    string message = (log.Message == null) ? "" : log.Message;
 
                     //在清單內找尋開啟的 File，如執行緒爆掉也會讓開過的檔案遺失，這邊是讓它能持續開啟同一個檔案
-                    bool drip = false;
+                    bool found = false;
                     int i = (log_list == null) ? 0 : log_list.Count;
                     for (int index = 0; index < i; index++)
                     {
-                        if (log_list[index].File == file1) { i = index; drip = true; break; }
+                        if (log_list[index].File == log_file) { i = index; found = true; break; }
                     }
 
                     //組合庫路徑
-                    string p = log_dir + file1 + yyyyMMdd + ".txt";
+                    string log_path = log_dir + log_file + yyyyMMdd + ".txt";
                     if (!Directory.Exists(log_dir)) { Directory.CreateDirectory(log_dir); }
 
                     //繪製 LOG
                     StringBuilder sb = new StringBuilder();
 
                     //在清單 LogFile 中找不到串流
-                    if (!drip)
+                    if (!found)
                     {
                         //初始化 Head
-                        if (!File.Exists(p))
+                        if (!File.Exists(log_path))
                         {
-                            sb.Append("#Timestamp".PadRight(20)); sb.Append('\x0009');
-                            sb.Append("#Module".PadRight(20)); sb.Append('\x0009');
-                            sb.Append("#Category".PadRight(20)); sb.Append('\x0009');
-                            sb.Append("#Option".PadRight(20)); sb.Append('\x0009');
+                            sb.Append("#Timestamp".PadRight(20)); sb.Append('\t');
+                            sb.Append("#Module".PadRight(20)); sb.Append('\t');
+                            sb.Append("#Category".PadRight(20)); sb.Append('\t');
+                            sb.Append("#Option".PadRight(20)); sb.Append('\t');
                             sb.Append("#Message");
                         }
                         //建立 Stream
-                        StreamWriter stream = (File.AppendText(p));
+                        StreamWriter stream = File.AppendText(log_path);
                         stream.WriteLine(sb.ToString()); sb.Clear();
-                        log_list.Add(new LogFile { File = file1, StreamWriter = stream });
+                        log_list.Add(new LogFile { File = log_file, StreamWriter = stream });
                     }
 
                     //繪製訊息 sb.Append(string.Format("{0,-20}", 值));
-                    sb.Append(p1.PadRight(20)); sb.Append('\x0009');
-                    sb.Append(p2.PadRight(20)); sb.Append('\x0009');
-                    sb.Append(p3.PadRight(20)); sb.Append('\x0009');
-                    sb.Append(p4.PadRight(20)); sb.Append('\x0009');
-                    sb.Append(p5);
+                    sb.Append(timestamp.PadRight(20)); sb.Append('\t');
+                    sb.Append(module.PadRight(20)); sb.Append('\t');
+                    sb.Append(category.PadRight(20)); sb.Append('\t');
+                    sb.Append(option.PadRight(20)); sb.Append('\t');
+                    sb.Append(message);
 
                     //寫入 LOG
                     log_list[i].StreamWriter.WriteLine(sb.ToString()); sb.Clear();
@@ -1049,8 +1042,8 @@ namespace PCAsstSvc
                                 monitor.device_number(1);
 
                                 ulong capacity_gb = pc.rams[index].Capacity / (1024 * 1024 * 1024);
-                                float ram_load = (1 - (hmi.Load / 100)) * capacity_gb;
-                                flag_load = (ram_load <= alarm.alarm_load_value);
+                                float free_gb = (1 - (hmi.Load / 100)) * capacity_gb;
+                                flag_load = (free_gb <= alarm.alarm_load_value);
                                 if (flag_load) monitor.loads[index].val(hmi.Load); else monitor.loads[index].initial();
                                 if (monitor.loads[index].count >= alarm.alarm_load_threshold) monitor_statss.Add(monitor.loads[index]);
 
@@ -1090,10 +1083,10 @@ namespace PCAsstSvc
                                 {
                                     monitor.device_number(index + 1);
 
-                                    string diskIdx = logicaldisk.DeviceID;
+                                    string drive = logicaldisk.DeviceID;
                                     float sum_gb = (float)logicaldisk.Size / (1024 * 1024 * 1024);
                                     float free_gb = (float)logicaldisk.FreeSpace / (1024 * 1024 * 1024);
-                                    view.hdds[index].space.Add(new TextInfo { text = diskIdx + "槽 可用空間" + free_gb.ToString("0") + "GB (總容量" + sum_gb.ToString("0") + "GB)", color = "#000000" });
+                                    view.hdds[index].space.Add(new TextInfo { text = drive + "槽 可用空間" + free_gb.ToString("0") + "GB (總容量" + sum_gb.ToString("0") + "GB)", color = "#000000" });
                                     // one low partition is enough; a later one with room does not reset the count
                                     if (free_gb <= alarm.alarm_load_value) { flag_load = true; monitor.loads[index].val(free_gb); }
                                 }
