@@ -479,14 +479,14 @@ namespace PCAsstSvc
 
             // Uses the default scope. The same searcher is reused below with its scope and query
             // replaced.
-            using ManagementObjectSearcher managementObjectSearcher1 = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
+            using ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_DiskDrive");
             // PNPDeviceID of each drive in hdds, which a SMART row's InstanceName starts with.
             List<string> pnp_ids = new List<string>();
             try
             {
                 // A failure here only goes to the console. The method still goes on to the SMART
                 // stage, possibly with fewer drives than SMART rows.
-                foreach (ManagementObject managementObject in managementObjectSearcher1.Get())
+                foreach (ManagementObject managementObject in searcher.Get())
                 {
                     HDDInfo hdd = new HDDInfo(managementObject);
                     hdds.Add(hdd);
@@ -500,15 +500,14 @@ namespace PCAsstSvc
             OnEvent("==================== MSStorageDriver_ATAPISmartData Start ====================");
             try
             {
-                ManagementObjectSearcher managementObjectSearcher2 = managementObjectSearcher1;
-                managementObjectSearcher2.Scope = new ManagementScope(@"root\wmi");
-                managementObjectSearcher2.Query = new ObjectQuery("SELECT * FROM MSStorageDriver_FailurePredictData");
+                searcher.Scope = new ManagementScope(@"root\wmi");
+                searcher.Query = new ObjectQuery("SELECT * FROM MSStorageDriver_FailurePredictData");
                 try
                 {
                     OnEvent("========== StorageDriver_ATAPISmartData Start ==========");
                     // The inner bare catch swallows every error. The outer catch therefore only sees
                     // errors raised outside this loop.
-                    foreach (ManagementObject managementBaseObject in managementObjectSearcher2.Get())
+                    foreach (ManagementObject managementBaseObject in searcher.Get())
                     {
                         // The drive of this row, found by its InstanceName ("<PNPDeviceID>_0"); a row
                         // of no listed drive is skipped.
@@ -780,12 +779,12 @@ namespace PCAsstSvc
                 {
                     // The DeviceID is spliced into the WQL text as it is. A value containing a
                     // single quote would break the query.
-                    var s1 = @"Associators of {Win32_DiskDrive.DeviceID='" + drive.Properties["DeviceID"].Value.ToString() + @"'}where AssocClass=Win32_DiskDriveToDiskPartition";
-                    using var partitionQuery = new ManagementObjectSearcher(s1) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
+                    var partitionWql = @"Associators of {Win32_DiskDrive.DeviceID='" + drive.Properties["DeviceID"].Value.ToString() + @"'}where AssocClass=Win32_DiskDriveToDiskPartition";
+                    using var partitionQuery = new ManagementObjectSearcher(partitionWql) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
                     foreach (ManagementObject partition in partitionQuery.Get())
                     {
-                        var s2 = @"Associators of {Win32_DiskPartition.DeviceID='" + partition.Properties["DeviceID"].Value.ToString() + @"'} where AssocClass=Win32_LogicalDiskToPartition";
-                        using var logicalDriveQuery = new ManagementObjectSearcher(s2) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
+                        var logicalDiskWql = @"Associators of {Win32_DiskPartition.DeviceID='" + partition.Properties["DeviceID"].Value.ToString() + @"'} where AssocClass=Win32_LogicalDiskToPartition";
+                        using var logicalDriveQuery = new ManagementObjectSearcher(logicalDiskWql) { Options = { Timeout = ManagementOptions.InfiniteTimeout } };
                         foreach (ManagementObject logicalDisk in logicalDriveQuery.Get())
                         {
                             var info = new LogicalDiskInfo();

@@ -55,7 +55,7 @@ namespace PCAsstSvc
                             // A sensor with no reading counts as 0 rather than being skipped, so
                             // it still lowers the average. Example: 40, 60 and a missing value
                             // give 100/3 ≈ 33.3.
-                            float Load = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Load = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             OnEvent(String.Format("==> Load: {0}", Load));
                             // Every Load sensor is averaged, the total sensor together with each
                             // core. Example: total 50 with cores 40 and 60 gives 150/3 = 50.
@@ -65,7 +65,7 @@ namespace PCAsstSvc
 
                         if (sensor.SensorType == SensorType.Temperature)
                         {
-                            float Temp = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Temp = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             OnEvent(String.Format("==> Temp: {0}", Temp));
                             // Only the last temperature sensor in enumeration order is kept.
                             monitorInfo.Temp = Temp;
@@ -138,7 +138,7 @@ namespace PCAsstSvc
 
                         if (sensor.SensorType == SensorType.Load)
                         {
-                            float Load = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Load = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             OnEvent(String.Format("==> Load: {0}", Load));
                             // "GPU Core" load becomes Load and "GPU Memory" load becomes Memory.
                             // For temperature, the last matching sensor wins.
@@ -151,7 +151,7 @@ namespace PCAsstSvc
 
                         if (sensor.SensorType == SensorType.Temperature)
                         {
-                            float Temp = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Temp = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             monitorInfo.Temp = Temp;
                             OnEvent(String.Format("==> Temp: {0}", Temp));
                         }
@@ -214,7 +214,7 @@ namespace PCAsstSvc
                         OnEvent("==> Name: " + sensor.Name);
                         if (sensor.SensorType == SensorType.Load)
                         {
-                            float Load = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Load = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             OnEvent(String.Format("==> Load: {0}", Load));
                             // Load sensors are summed rather than averaged.
                             monitorInfo.Load += Load;
@@ -276,7 +276,7 @@ namespace PCAsstSvc
                         
                         if (sensor.SensorType == SensorType.Load)
                         {
-                            float Load = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Load = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             OnEvent(String.Format("==> Load: {0}", Load));
                             // Load sensors are summed rather than averaged, so 30 and 20 give 50.
                             // For temperature, the last sensor wins.
@@ -285,7 +285,7 @@ namespace PCAsstSvc
 
                         if (sensor.SensorType == SensorType.Temperature)
                         {
-                            float Temp = sensor.Value.HasValue ? (float)sensor.Value.Value : 0f;
+                            float Temp = sensor.Value.HasValue ? sensor.Value.Value : 0f;
                             monitorInfo.Temp = Temp;
                             OnEvent(String.Format("==> Temp: {0}", Temp));
                         }
