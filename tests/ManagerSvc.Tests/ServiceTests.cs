@@ -94,7 +94,7 @@ namespace ManagerSvc.Tests
             StandIns.Send(11351, JsonConvert.SerializeObject(new { action, result = svc }));
 
         [Fact]
-        public void M1_StartLogsAndStartsTheServerListedServices()
+        public void StartLogsAndStartsTheServerListedServices()
         {
             StandIns.WaitFor(() => ManagerFixture.State("CPAIPCAsstSvc") == "Running" && ManagerFixture.State("RENVEVIAHelperSvc") == "Running", 30);
 
@@ -106,7 +106,7 @@ namespace ManagerSvc.Tests
         }
 
         [Fact]
-        public void M1b_ThePortIsForThisMachineOnlyAndATakenPortIsNotFatal()
+        public void ThePortIsForThisMachineOnlyAndATakenPortIsNotFatal()
         {
             IPAddress outside = NetworkInterface.GetAllNetworkInterfaces().SelectMany(nic => nic.GetIPProperties().UnicastAddresses).Select(unicast => unicast.Address)
                 .FirstOrDefault(address => address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(address));
@@ -119,7 +119,7 @@ namespace ManagerSvc.Tests
         }
 
         [Fact]
-        public void M2_AServerThatCannotBeFoundGivesNoServiceList()
+        public void AServerThatCannotBeFoundGivesNoServiceList()
         {
             Service1 service = new Service1();
             StandIns.SetOwn(service, "server_url", "http://unknown.invalid");
@@ -127,7 +127,7 @@ namespace ManagerSvc.Tests
         }
 
         [Fact]
-        public void M3a_UpdateWritesTheReleaseFilesAndRestartsTheService()
+        public void UpdateWritesTheReleaseFilesAndRestartsTheService()
         {
             Assert.Equal("1", Command("update", "RENVEVIAHelperSvc"));
 
@@ -145,7 +145,7 @@ namespace ManagerSvc.Tests
         }
 
         [Fact]
-        public void M3b_UpdateRefusesAFileOutsideTheBaseDirectory()
+        public void UpdateRefusesAFileOutsideTheBaseDirectory()
         {
             Assert.Equal("1", Command("update", "RENVEVIAEvilSvc"));
 
@@ -159,7 +159,7 @@ namespace ManagerSvc.Tests
         }
 
         [Fact]
-        public void M3c_AFileCutShortIsNotWrittenAndLeavesTheUpdateUndone()
+        public void AFileCutShortIsNotWrittenAndLeavesTheUpdateUndone()
         {
             Assert.Equal("1", Command("update", "RENVEVIAShortSvc"));
 
@@ -170,7 +170,7 @@ namespace ManagerSvc.Tests
         }
 
         [Fact]
-        public void M4_DeleteUninstallsTheServiceAndRemovesItsFolder()
+        public void DeleteUninstallsTheServiceAndRemovesItsFolder()
         {
             Assert.Equal("1", Command("delete", "RENVEVIAOldSvc"));
             Assert.Equal("1", Command("delete", "RENVEVIAGoneSvc"));

@@ -120,7 +120,7 @@ namespace PCAsstSvc.Tests
             JsonConvert.DeserializeObject<RegInfo>(JsonConvert.DeserializeObject<TransferInfo>(StandIns.Send(11360, JsonConvert.SerializeObject(new TransferInfo { action = action, result = JsonConvert.SerializeObject(reg) }))).result);
 
         [Fact]
-        public void P1_StartUploadsTheInventoryAndTakesTheServedAlarms()
+        public void StartUploadsTheInventoryAndTakesTheServedAlarms()
         {
             // the host's start call returns at once; the start's server calls run beside it
             Assert.InRange(fixture.StartTook.TotalSeconds, 0, 1);
@@ -140,7 +140,7 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void P3_StartUploadsBootAndLogonEventsSinceTheLastDate()
+        public void StartUploadsBootAndLogonEventsSinceTheLastDate()
         {
             JArray events = JArray.Parse(fixture.WaitReceived("eventlog"));
             Assert.Equal(new[] { 1, 3 }, events.Select(e => (int)e["action_id"]).OrderBy(id => id));
@@ -158,7 +158,7 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void P4_TimerAsksManagerSvcToDeleteAndUpdate()
+        public void TimerAsksManagerSvcToDeleteAndUpdate()
         {
             StandIns.WaitFor(() => fixture.Manager.Received.Length >= 2, 30);
             var commands = fixture.Manager.Received.Select(JsonConvert.DeserializeObject<TransferInfo>).ToArray();
@@ -167,7 +167,7 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void P5_MonitorPushesTheViewAndQueuesStats()
+        public void MonitorPushesTheViewAndQueuesStats()
         {
             StandIns.WaitFor(() => fixture.View.Received.Length > 0, 30);
             TransferInfo push = JsonConvert.DeserializeObject<TransferInfo>(fixture.View.Received[0]);
@@ -198,7 +198,7 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void P6_StatsReachTheServerOnceRegistered()
+        public void StatsReachTheServerOnceRegistered()
         {
             Assert.Empty(fixture.Received("monitor"));
 
@@ -211,7 +211,7 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void P8_ClientCommands()
+        public void ClientCommands()
         {
             PCAsstInfo initial = JsonConvert.DeserializeObject<PCAsstInfo>(Command("initial").result);
             Assert.Equal(fixture.Guid, initial.serial_number);
@@ -246,7 +246,7 @@ namespace PCAsstSvc.Tests
         }
 
         [Fact]
-        public void P9_StopTellsTheClientToClose()
+        public void StopTellsTheClientToClose()
         {
             fixture.Stop();
             Assert.Equal("close", JsonConvert.DeserializeObject<TransferInfo>(fixture.View.Received.Last()).action);
