@@ -15,7 +15,7 @@ using Tests;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TestCaseOrderer("Tests.ByName", "ManagerSvc.Tests")]
+[assembly: TestCaseOrderer("Tests.InWrittenOrder", "ManagerSvc.Tests")]
 
 namespace ManagerSvc.Tests
 {

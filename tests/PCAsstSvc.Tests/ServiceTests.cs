@@ -12,7 +12,7 @@ using Tests;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
-[assembly: TestCaseOrderer("Tests.ByName", "PCAsstSvc.Tests")]
+[assembly: TestCaseOrderer("Tests.InWrittenOrder", "PCAsstSvc.Tests")]
 
 namespace PCAsstSvc.Tests
 {

@@ -16,13 +16,13 @@ using Xunit.Sdk;
 namespace Tests
 {
     /// <summary>
-    /// Runs a class's tests in the order of their names (each test assembly names it in its
-    /// TestCaseOrderer attribute).
+    /// Runs a class's tests in the order they are written, each going on from the service's state
+    /// that the one before left (each test assembly names it in its TestCaseOrderer attribute).
     /// </summary>
-    public class ByName : ITestCaseOrderer
+    public class InWrittenOrder : ITestCaseOrderer
     {
         public IEnumerable<T> OrderTestCases<T>(IEnumerable<T> testCases) where T : ITestCase =>
-            testCases.OrderBy(test => test.TestMethod.Method.Name, StringComparer.Ordinal);
+            testCases.OrderBy(test => ((IReflectionMethodInfo)test.TestMethod.Method).MethodInfo.MetadataToken);
     }
 
     /// <summary>
